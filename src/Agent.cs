@@ -65,12 +65,15 @@ namespace Telroren.Ozon
 				{
 					Int64 contentLength = Convert.ToInt64( val );
 					if( contentLength < rangeBegin )
-						return; // broken mirror
+					{	// broken mirror: 残りを読み捨ててから閉じる
+						stream.CopyTo(Stream.Null);
+						return;
+					}
 				}
 			}
 
-			if( !first.StartsWith("2") )
-				return; // file not found
+			if( !first.StartsWith("2") || fn == null )
+				return; // file not found, or HELO
 
 			using(FileStream writer = GetFileStream(path))
 			{
@@ -110,6 +113,8 @@ namespace Telroren.Ozon
 			byte[] b = Encoding.ASCII.GetBytes(get);
 			stream.Write(b, 0, b.Length);
 			stream.Flush();
+
+			readResult( stream, ":HELO" );
 		}
 
 		private void connect(Node nd, string filename)

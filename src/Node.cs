@@ -31,7 +31,7 @@ namespace Telroren.Ozon
                     //@xxxxxxYYYYYY
                     //xxxxxx ・・・ base64-encoded IP
                     //YYYYYY ・・・ base64-encoded Port
-                    this.id = id;
+                    this.id = id.Substring(0,13);
                     string head = id.Substring(1,6)+"==";
                         //xxxxxx ・・・ 先頭から6
                     byte[] ipba = Convert.FromBase64String(head);

@@ -95,7 +95,7 @@ namespace Telroren.Ozon
         private static IPAddress TcpClientRemoteEndPoint(TcpClient client)
         {
             Type type = client.GetType();
-            MethodInfo getClient = type.GetMethod("get_Client", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo getClient = type.GetMethod("get_Client", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             Socket so = (Socket)(getClient.Invoke(client, new object[] { }));
             IPEndPoint end = (IPEndPoint)(so.RemoteEndPoint);
             return end.Address;
