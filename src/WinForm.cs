@@ -255,7 +255,6 @@ namespace Telroren.Ozon
             // 
             // WinForm
             // 
-            this.AutoScaleBaseSize = new System.Drawing.Size(5, 12);
             this.ClientSize = new System.Drawing.Size(292, 266);
             this.Controls.Add(this.tabMain);
             this.Name = "WinForm";
