@@ -35,9 +35,9 @@ namespace Telroren.Ozon.Tests
 			using(AddNodesForm form = new AddNodesForm())
 			{
 				form.Show();
-				form.Controls.Find("tbNodes", true)[0].Text = string.Join("\r\n",
+				Find<TextBox>(form, "tbNodes").Text = string.Join("\r\n",
 					"127.0.0.1:" + first.ListenPort, "no node here", firstID, secondID.Substring(0, 13), "");
-				((Button)form.Controls.Find("btnOK", true)[0]).PerformClick();
+				Find<Button>(form, "btnOK").PerformClick();
 			}
 
 			Assert.Equal(new[] { firstID, secondID }, System.Array.ConvertAll(Network.GetNodes(), nd => nd.ID));

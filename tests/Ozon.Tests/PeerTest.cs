@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Telroren.Ozon;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -92,6 +92,11 @@ namespace Telroren.Ozon.Tests
 		{
 			try { return Get(port, "/") != null; }
 			catch(SocketException) { return false; }
+		}
+
+		protected static T Find<T>(Form form, string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, true)[0];
 		}
 
 		protected static int Count(string id)

@@ -7,11 +7,6 @@ namespace Telroren.Ozon.Tests
 	// Needs a display: run under xvfb-run.
 	public class WindowTests : PeerTest
 	{
-		static T Find<T>(Form form, string name) where T : Control
-		{
-			return (T)form.Controls.Find(name, true)[0];
-		}
-
 		[Fact]
 		public void WindowRunsServersAndAppliesSettingsAndNodes()
 		{
