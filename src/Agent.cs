@@ -54,6 +54,8 @@ namespace Telroren.Ozon
 				if(header == "")
 					break;
 				int pos = header.IndexOf(':');
+				if(pos < 0)
+					continue;
 				string name = header.Substring(0, pos).Trim();
 				string val = header.Substring(pos + 1).Trim();
 				if(name == "Host")
@@ -127,6 +129,7 @@ namespace Telroren.Ozon
 			}
 			catch(Exception)
 			{ // 接続できないやつは削除。
+				client.Close();
 				Network.Instance.RemoveNode(nd);
 				return;
 			}
@@ -140,6 +143,9 @@ namespace Telroren.Ozon
 					else
 						download(stream, nd, filename);
 				}
+			}
+			catch(IOException)
+			{ // 途中で切れた接続は捨てる。
 			}
 			finally
 			{

@@ -19,19 +19,22 @@ namespace Telroren.Ozon
 		public static Node[] GetNodes()
 		{
 			Network ntwk = Network.Instance;
-			int num = ntwk.Nodes.Count;
-			Node[] array = new Node[ num ];
-			for(int i = 0; i < num; i++)
-				array[ i ] = (Node)ntwk.Nodes[ i ];
-			return array;
+			lock(ntwk.Nodes)
+			{
+				int num = ntwk.Nodes.Count;
+				Node[] array = new Node[ num ];
+				for(int i = 0; i < num; i++)
+					array[ i ] = (Node)ntwk.Nodes[ i ];
+				return array;
+			}
 		}
 
 		public Node GetNode(int index) { return (Node)Nodes[index]; }
-		public void AddNode(Node nd) { foreach( Node t in Nodes ) if(t.ID == nd.ID) return; Nodes.Add(nd); Agent.AddHelloRequest(); }
-		public void RemoveNode(string id) { for(int i = Nodes.Count - 1; i >= 0 ; i--) if(GetNode(i).ID == id) Nodes.RemoveAt(i); }
+		public void AddNode(Node nd) { lock(Nodes) { foreach( Node t in Nodes ) if(t.ID == nd.ID) return; Nodes.Add(nd); } Agent.AddHelloRequest(); }
+		public void RemoveNode(string id) { lock(Nodes) for(int i = Nodes.Count - 1; i >= 0 ; i--) if(GetNode(i).ID == id) Nodes.RemoveAt(i); }
 		public void RemoveNode(Node nd) { RemoveNode(nd.ID); }
 
-		public IEnumerator GetEnumerator() { return Nodes.GetEnumerator(); }
+		public IEnumerator GetEnumerator() { return GetNodes().GetEnumerator(); }
 	}
 
 }

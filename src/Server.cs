@@ -90,7 +90,7 @@ namespace Telroren.Ozon
             if (!File.Exists(p))
                 return null;
 
-            return new FileStream(p, FileMode.Open);
+            return new FileStream(p, FileMode.Open, FileAccess.Read);
         }
         private static IPAddress TcpClientRemoteEndPoint(TcpClient client)
         {
@@ -112,100 +112,106 @@ namespace Telroren.Ozon
         {
             while(true)
             {
-                using(TcpClient client = Listener.AcceptTcpClient())
+                try
                 {
-                    using(NetworkStream ns = client.GetStream())
+                    using(TcpClient client = Listener.AcceptTcpClient())
                     {
-                        string request = ReadLine(ns);
-                        //更新通知
-                        string[] sp = request.Split(' ');
-                        string cmd = (sp.Length>0) ? sp[0] : "";
-                        string path = (sp.Length>1) ? sp[1] : "";
-                        string ver = (sp.Length>2) ? sp[2] : "";
-                        StringBuilder base_header = new StringBuilder();
-                        //HTTP ヘッダ
-                        if(ver != "" && ver != "HTTP/1.0")
-                        while(true)
+                        using(NetworkStream ns = client.GetStream())
                         {
-                            string line = ReadLine(ns);
-                            if(line == "")
-                                break;
-
-                            int index = line.IndexOf(':');
-                            if(index < 0)
-                                continue;
-                            string name = line.Substring(0,index).Trim();
-                            string value = line.Substring(index+1).Trim();
-
-                            if(name == "Host" && value.StartsWith("@"))
-                                Network.Instance.OwnNodeID = value;
-                            else if(name == "My-port")
+                            string request = ReadLine(ns);
+                            //更新通知
+                            string[] sp = request.Split(' ');
+                            string cmd = (sp.Length>0) ? sp[0] : "";
+                            string path = (sp.Length>1) ? sp[1] : "";
+                            string ver = (sp.Length>2) ? sp[2] : "";
+                            StringBuilder base_header = new StringBuilder();
+                            //HTTP ヘッダ
+                            if(ver != "" && ver != "HTTP/1.0")
+                            while(true)
                             {
-                                int port;
-                                if(!int.TryParse(value, out port))
+                                string line = ReadLine(ns);
+                                if(line == "")
+                                    break;
+
+                                int index = line.IndexOf(':');
+                                if(index < 0)
                                     continue;
-                                IPAddress ip = TcpClientRemoteEndPoint(client);
-                                Node node = new Node(ip, port );
-                                Network.Instance.AddNode(node);
-                                base_header.AppendFormat("Host: {0}\r\n",node.ID);
-                            }
-                        }
-                        
-                        if(cmd == "HELO")
-                        {
-                            WriteString(ns,"OZON/"+Network.Version+" 200 Hello\r\n");
-                            WriteString(ns,base_header.ToString());
-                            WriteString(ns,"\r\n");
-                            continue;
-                        }
-                        else if(cmd != "GET")
-                        {
-                            WriteString(ns,"HTTP/1.1 400 Bad Request\r\n");
-                            WriteString(ns,base_header.ToString());
-                            WriteString(ns,"\r\n");
-                            continue;
-                        }
+                                string name = line.Substring(0,index).Trim();
+                                string value = line.Substring(index+1).Trim();
 
-                        Stream fs = GetFileStream(path);
-                        try
-                        {
-                            if(fs == null)
+                                if(name == "Host" && value.StartsWith("@"))
+                                    Network.Instance.OwnNodeID = value;
+                                else if(name == "My-port")
+                                {
+                                    int port;
+                                    if(!int.TryParse(value, out port))
+                                        continue;
+                                    IPAddress ip = TcpClientRemoteEndPoint(client);
+                                    Node node = new Node(ip, port );
+                                    Network.Instance.AddNode(node);
+                                    base_header.AppendFormat("Host: {0}\r\n",node.ID);
+                                }
+                            }
+                        
+                            if(cmd == "HELO")
                             {
-                                WriteString(ns,"HTTP/1.1 404 Not Found\r\n");
+                                WriteString(ns,"OZON/"+Network.Version+" 200 Hello\r\n");
                                 WriteString(ns,base_header.ToString());
                                 WriteString(ns,"\r\n");
-                                if(localMode && agent != null)
-                                    agent.AddRequest(path);
+                                continue;
+                            }
+                            else if(cmd != "GET")
+                            {
+                                WriteString(ns,"HTTP/1.1 400 Bad Request\r\n");
+                                WriteString(ns,base_header.ToString());
+                                WriteString(ns,"\r\n");
                                 continue;
                             }
 
-                            StringBuilder header = new StringBuilder();
-                            header.Append("HTTP/1.1 200 OK\r\n");
-                            header.AppendFormat("Server: Ozon {0}\r\n",Network.Version);
-                            header.Append("Content-type: text/html\r\n");
-                            header.Append("Connection: close\r\n");
-                            header.AppendFormat("Content-length: {0}\r\n", fs.Length);
-                            header.Append(base_header.ToString());
-                            header.Append("\r\n");
-
-                            string ascii_header = header.ToString();
-                            byte[] b1 = Encoding.ASCII.GetBytes(ascii_header);
-                            ns.Write(b1,0,b1.Length);
-                            while(fs.CanRead)
+                            Stream fs = GetFileStream(path);
+                            try
                             {
-                                int ch = fs.ReadByte();
-                                if(ch < 0)
-                                    break;
-                                ns.WriteByte((byte)ch);
+                                if(fs == null)
+                                {
+                                    WriteString(ns,"HTTP/1.1 404 Not Found\r\n");
+                                    WriteString(ns,base_header.ToString());
+                                    WriteString(ns,"\r\n");
+                                    if(localMode && agent != null)
+                                        agent.AddRequest(path);
+                                    continue;
+                                }
+
+                                StringBuilder header = new StringBuilder();
+                                header.Append("HTTP/1.1 200 OK\r\n");
+                                header.AppendFormat("Server: Ozon {0}\r\n",Network.Version);
+                                header.Append("Content-type: text/html\r\n");
+                                header.Append("Connection: close\r\n");
+                                header.AppendFormat("Content-length: {0}\r\n", fs.Length);
+                                header.Append(base_header.ToString());
+                                header.Append("\r\n");
+
+                                string ascii_header = header.ToString();
+                                byte[] b1 = Encoding.ASCII.GetBytes(ascii_header);
+                                ns.Write(b1,0,b1.Length);
+                                while(fs.CanRead)
+                                {
+                                    int ch = fs.ReadByte();
+                                    if(ch < 0)
+                                        break;
+                                    ns.WriteByte((byte)ch);
+                                }
+                                ns.Flush();
                             }
-                            ns.Flush();
-                        }
-                        finally
-                        {
-                            if(fs != null)
-                                fs.Dispose();
+                            finally
+                            {
+                                if(fs != null)
+                                    fs.Dispose();
+                            }
                         }
                     }
+                }
+                catch(IOException)
+                { // 途中で切れた接続は捨てる。
                 }
             }
         }

@@ -351,8 +351,8 @@ namespace Telroren.Ozon
 
         private void btnAddNode_Click(object sender, System.EventArgs e)
         {
-            AddNodesForm form = new AddNodesForm();
-            form.ShowDialog(this);
+            using(AddNodesForm form = new AddNodesForm())
+                form.ShowDialog(this);
             btnShowNodes_Click(null,null);
         }
 

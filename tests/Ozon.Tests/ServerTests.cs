@@ -1,5 +1,8 @@
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Telroren.Ozon.Tests
@@ -35,6 +38,12 @@ namespace Telroren.Ozon.Tests
 			Assert.StartsWith("HTTP/1.1 404 Not Found", Get(s.ListenPort, "sub/a.txt"));
 			Assert.EndsWith("index page", Get(s.ListenPort, "/sub/"));
 			Assert.StartsWith("HTTP/1.1 400 Bad Request", Send(s.ListenPort, "PUT /sub/a.txt HTTP/1.1\r\n\r\n"));
+			using(TcpClient cut = new TcpClient("127.0.0.1", s.ListenPort))
+			{	// a client that breaks off mid-request
+				cut.LingerState = new LingerOption(true, 0);
+				cut.GetStream().Write(Encoding.ASCII.GetBytes("GET /sub/a.txt HTTP/1.1\r\n"), 0, 25);
+			}
+			Assert.EndsWith("\r\n\r\na", Get(s.ListenPort, "/sub/a.txt"));
 		}
 
 		[Fact]
@@ -67,6 +76,13 @@ namespace Telroren.Ozon.Tests
 			Agent agent = Join(node, gateRoot);
 			Server gateway = StartServer(gateRoot, agent, true);
 			Network.Instance.AddNode(new Node(IPAddress.Loopback, node.ListenPort));
+			TcpListener bad = new TcpListener(IPAddress.Loopback, 0); // a node whose replies hold a line without ':' and break off
+			bad.Start();
+			new Thread(() => { try { while(true) using(Socket c = bad.AcceptSocket()) {
+				c.Receive(new byte[4096]);
+				c.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nno colon\r\nContent-length: 1\r\n\r\npartial"));
+				c.LingerState = new LingerOption(true, 0); } } catch(SocketException) {} }) { IsBackground = true }.Start();
+			Network.Instance.AddNode(new Node(IPAddress.Loopback, ((IPEndPoint)bad.LocalEndpoint).Port));
 
 			agent.AddRequest("/short.txt");
 			Assert.StartsWith("HTTP/1.1 404 Not Found", Get(gateway.ListenPort, "/f/x.txt"));
@@ -74,6 +90,7 @@ namespace Telroren.Ozon.Tests
 
 			Assert.EndsWith("\r\n\r\nremote bytes", Get(gateway.ListenPort, "/f/x.txt"));
 			Assert.Equal("longer local copy", File.ReadAllText(gateRoot + "/short.txt"));
+			bad.Stop();
 		}
 
 		[Fact]
