@@ -44,9 +44,9 @@ namespace Telroren.Ozon
 			if( File.Exists(fn) )
 				rangeBegin = new FileInfo( fn ).Length;
 
-			string first_line = (Server.ReadLine(stream));
-			String[] array = first_line.Split(' ');
-			string first = array.Length > 1 ? array[1] : "500";
+			string first_line = Server.ReadLine(stream);
+			String[] fields = first_line.Split(' ');
+			string status = fields.Length > 1 ? fields[1] : "500";
 
 			while(true)
 			{
@@ -74,7 +74,7 @@ namespace Telroren.Ozon
 				}
 			}
 
-			if( !first.StartsWith("2") || fn == null )
+			if( !status.StartsWith("2") || fn == null )
 				return; // file not found, or HELO
 
 			using(FileStream writer = GetFileStream(path))
@@ -97,8 +97,7 @@ namespace Telroren.Ozon
 			s.AppendFormat("Host: {0}\r\n", nd.ID );
 			s.AppendFormat("My-port: {0}\r\n", Network.Instance.OwnServer.ListenPort );
 			s.Append("\r\n");
-			string get = s.ToString();
-			byte[] b = Encoding.ASCII.GetBytes(get);
+			byte[] b = Encoding.ASCII.GetBytes(s.ToString());
 			stream.Write(b, 0, b.Length);
 			stream.Flush();
 
@@ -111,8 +110,7 @@ namespace Telroren.Ozon
 			s.AppendFormat("Host: {0}\r\n", nd.ID );
 			s.AppendFormat("My-port: {0}\r\n", Network.Instance.OwnServer.ListenPort );
 			s.Append("\r\n");
-			string get = s.ToString();
-			byte[] b = Encoding.ASCII.GetBytes(get);
+			byte[] b = Encoding.ASCII.GetBytes(s.ToString());
 			stream.Write(b, 0, b.Length);
 			stream.Flush();
 
