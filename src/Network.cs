@@ -18,14 +18,14 @@ namespace Telroren.Ozon
 
 		public static Node[] GetNodes()
 		{
-			Network ntwk = Network.Instance;
-			lock(ntwk.Nodes)
+			Network network = Network.Instance;
+			lock(network.Nodes)
 			{
-				int num = ntwk.Nodes.Count;
-				Node[] array = new Node[ num ];
-				for(int i = 0; i < num; i++)
-					array[ i ] = (Node)ntwk.Nodes[ i ];
-				return array;
+				int count = network.Nodes.Count;
+				Node[] nodes = new Node[ count ];
+				for(int i = 0; i < count; i++)
+					nodes[ i ] = (Node)network.Nodes[ i ];
+				return nodes;
 			}
 		}
 
