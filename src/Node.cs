@@ -41,7 +41,7 @@ namespace Telroren.Ozon
                     head = id.Substring(7,6)+"==";
                         // YYYYYY ・・・ base64-encoded Port
                     byte[] b = Convert.FromBase64String(head);
-                    port = (int)BitConverter.ToInt32(b,0);
+                    port = BitConverter.ToInt32(b,0);
                 }
                 else if( id.IndexOf(":") > 0 )
                 {
