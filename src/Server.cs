@@ -92,7 +92,7 @@ namespace Telroren.Ozon
 
             return new FileStream(p, FileMode.Open, FileAccess.Read);
         }
-        private static IPAddress TcpClientRemoteEndPoint(TcpClient client)
+        private static IPAddress TcpClientRemoteAddress(TcpClient client)
         {
             Type type = client.GetType();
             MethodInfo getClient = type.GetMethod("get_Client", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -146,7 +146,7 @@ namespace Telroren.Ozon
                                     int port;
                                     if(!int.TryParse(value, out port))
                                         continue;
-                                    IPAddress ip = TcpClientRemoteEndPoint(client);
+                                    IPAddress ip = TcpClientRemoteAddress(client);
                                     Node node = new Node(ip, port );
                                     Network.Instance.AddNode(node);
                                     base_header.AppendFormat("Host: {0}\r\n",node.ID);
