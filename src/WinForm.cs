@@ -25,7 +25,7 @@ namespace Telroren.Ozon
         private System.Windows.Forms.Label label4;
         private System.Windows.Forms.TextBox tbPathBase;
         private Server Server;
-        private Server Server2;
+        private Server Gateway;
         private Agent Agent;
         const int DefaultListenPort = 7743;
         const int DefaultGatewayPort = 50000;
@@ -285,12 +285,12 @@ namespace Telroren.Ozon
             Agent = new Agent(path);
             Server = new Server(DefaultListenPort,path,null,false);
             Server.Start();
-            Server2 = new Server(DefaultGatewayPort,path,Agent,true);
-            Server2.Start();
+            Gateway = new Server(DefaultGatewayPort,path,Agent,true);
+            Gateway.Start();
             Network.Instance.Agent = Agent;
             Network.Instance.OwnServer = Server;
             udListenPort.Value = Server.ListenPort;
-            udGatewayPort.Value = Server2.ListenPort;
+            udGatewayPort.Value = Gateway.ListenPort;
             tbPathBase.Text = Server.PathBase;
             btnUpdateSetting.Enabled = false;
             btnCancelSetting.Enabled = false;
@@ -300,7 +300,7 @@ namespace Telroren.Ozon
         private void WinForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             Server.Stop();
-            Server2.Stop();
+            Gateway.Stop();
             Agent.Stop();
         }
 
@@ -317,7 +317,7 @@ namespace Telroren.Ozon
 
         private void udGatewayPort_Leave(object sender, System.EventArgs e)
         {
-            if(udGatewayPort.Value != Server2.ListenPort) udListenPort_ValueChanged(sender,null);
+            if(udGatewayPort.Value != Gateway.ListenPort) udListenPort_ValueChanged(sender,null);
         }
 
         private void tbPathBase_TextChanged(object sender, System.EventArgs e)
@@ -331,10 +331,10 @@ namespace Telroren.Ozon
             lock(Network.Instance)
             {
                 Server.PathBase = tbPathBase.Text;
-                Server2.PathBase = tbPathBase.Text;
+                Gateway.PathBase = tbPathBase.Text;
                 Agent.PathBase = tbPathBase.Text;
                 Server.ListenPort = Convert.ToInt32(udListenPort.Value);
-                Server2.ListenPort = Convert.ToInt32(udGatewayPort.Value);
+                Gateway.ListenPort = Convert.ToInt32(udGatewayPort.Value);
                 btnUpdateSetting.Enabled = false;
                 btnCancelSetting.Enabled = false;
             }
@@ -343,7 +343,7 @@ namespace Telroren.Ozon
         private void btnCancelSetting_Click(object sender, System.EventArgs e)
         {
             udListenPort.Value = Server.ListenPort;
-            udGatewayPort.Value = Server2.ListenPort;
+            udGatewayPort.Value = Gateway.ListenPort;
             tbPathBase.Text = Server.PathBase;
             btnUpdateSetting.Enabled = false;
             btnCancelSetting.Enabled = false;
